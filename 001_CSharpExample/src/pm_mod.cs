@@ -1,0 +1,149 @@
+using System;
+using System.Runtime.InteropServices;
+using System.Threading;
+
+namespace CSharp_Example
+{
+    /// <summary>
+    /// Builds a sine PM signal and loops it at 1 GHz and -20. One bus trigger starts it, and it
+    /// runs for ten seconds.
+    /// </summary>
+    class pm_mod
+    {
+        public int Example()
+        {
+            int res = 0;
+            IntPtr handle = IntPtr.Zero;
+            h2_api.device_info h2Info = new h2_api.device_info();
+            
+            const int MAX_CHANNEL_COUNT = 8;
+            h2_api.channel[] channels = new h2_api.channel[MAX_CHANNEL_COUNT];
+            
+            // list h2 device
+            uint device_cnt = 0;
+            h2_api.device_info[] device_infos = new h2_api.device_info[MAX_CHANNEL_COUNT];
+            res = h2_api.device_list_usb(device_infos, ref device_cnt);
+            Common.PrintStatus("device_list_usb", res);
+            
+            // open h2 device
+            res = h2_api.device_open_usb(0, device_infos[0].chn, ref handle, channels, ref h2Info);
+            Common.PrintStatus("device_open_usb", res);
+            
+            h2_api.channel chantx = channels[0];
+
+            h2_mod.pm_profile inputprofile = new h2_mod.pm_profile();
+            h2_mod.pm_profile outputprofile = new h2_mod.pm_profile();
+            // Runs before the fields are set, so the assignments below override whatever it
+            // writes.
+            h2_mod.mod_init_pm(ref handle, ref inputprofile);
+            
+            inputprofile.rate = 1000.0;
+            inputprofile.phase_deviation = 1.0;
+            inputprofile.init_phase = 0.0;
+            inputprofile.shape = (int)h2_mod.wavform_shape.SINE;
+            res = h2_mod.mod_config_pm(ref handle, ref inputprofile, ref outputprofile);
+            Common.PrintStatus("mod_config_pm", res);
+
+            IntPtr iqData = IntPtr.Zero;
+            int iqLength = 0;
+            double iqSampleRate = 0.0;
+            // Count is 0 here, and the length of the result is whatever the generator returns in
+            // iqLength.
+            int Count = 0;
+            res = h2_mod.mod_generate_stream(ref handle, Count, ref iqData, ref iqLength, ref iqSampleRate);
+            Common.PrintStatus("mod_generate_stream", res);
+            // iqLength counts samples of two shorts each, hence the doubling.
+            short[] iqArray = Common.ExtendIqToMinimum(iqData, iqLength * 2, 131072);
+
+            // Stops before any RF setup, because iqSampleRate becomes the stream's playback rate
+            // and must be positive.
+            if (iqArray.Length == 0 || iqSampleRate <= 0)
+            {
+                Console.Error.WriteLine("[ERROR] Invalid modulation IQ data.");
+                // The last flag is false; this sample never calls mod_open.
+                Common.ShutdownDevice(ref chantx, ref handle, true, false);
+                return -1;
+            }
+
+            double rfFrequency = 1e9;
+            // The level here is -20, lower than the -10 used by the other modulation samples.
+            float rfLevel = -20.0f;
+            res = h2_api.tx_config_ffm(ref chantx, rfFrequency, rfLevel);
+            Common.PrintStatus("tx_config_ffm", res);
+            
+            // iqID is narrowed to short for iqIDs, so an ID above 32767 would turn negative there.
+            ushort iqID = 0;
+
+            res = h2_api.tx_clear_waveform(ref handle);
+            Common.PrintStatus("tx_clear_waveform", res);
+
+            // The array holds two shorts per sample, so half its length is the sample count.
+            res = h2_api.tx_download_waveform(ref handle, iqArray, (uint)(iqArray.Length/2), ref iqID);
+            Common.PrintStatus("tx_download_waveform", res);
+            
+            // Setup stream tracetory
+            short[]  iqIDs    = {(short)iqID};
+            int[]    repeats  = {-1};
+            double[] iqRates  = {iqSampleRate};
+            
+            // The arrays are pinned so the GC cannot move them while txStream holds their
+            // addresses. All three must keep the same length.
+            GCHandle handleIQIDs    = GCHandle.Alloc(iqIDs, GCHandleType.Pinned);
+            GCHandle handleRepeats  = GCHandle.Alloc(repeats, GCHandleType.Pinned);
+            GCHandle handleIQRates  = GCHandle.Alloc(iqRates, GCHandleType.Pinned);
+            
+            try
+            {
+                h2_api.tx_stream txStream = new h2_api.tx_stream();
+                txStream.state       = (short)h2_api.SW_STATUS.SW_STATUS_ON;
+                txStream.mode        = (short)h2_api.TX_STREAM_MODE.TX_STREAM_MODE_LOOP;
+                txStream.fc_offset   = 0.0;     // used for AC Couple Non-Zero Fc
+                txStream.phase_offset = 0.0f;    // used for AC Couple Non-Zero Fc
+                // Taken from iqIDs.Length so the count matches the pinned arrays.
+                txStream.waveforms = (short)iqIDs.Length;     
+                txStream.waveform  = handleIQIDs.AddrOfPinnedObject();    // IQIDs
+                txStream.repeat    = handleRepeats.AddrOfPinnedObject();    // TX repeat count
+                txStream.playback_srate = handleIQRates.AddrOfPinnedObject();
+                
+                h2_api.stream_trigger trigger = new h2_api.stream_trigger();
+                // The bus source means the channel_bus_trigger call below drives the stream.
+                trigger.source         = (int)h2_api.TX_STREAM_TRIGGER_SOURCE.TX_TRIGGER_SRC_BUS;
+                trigger.response_count = -1; // The number of measured response in a bus_trigger callback
+                res = h2_api.tx_config_stream(ref chantx, 0, ref txStream, ref trigger);
+                Common.PrintStatus("tx_config_stream", res);
+            }
+            finally
+            {
+                // In finally so the pins are released even if tx_config_stream throws.
+                if (handleIQIDs.IsAllocated)   handleIQIDs.Free();
+                if (handleRepeats.IsAllocated) handleRepeats.Free();
+                if (handleIQRates.IsAllocated) handleIQRates.Free();
+            }
+
+            res = h2_api.channel_config_trigger(ref chantx, 0, 0);
+            Common.PrintStatus("channel_config_trigger", res);
+            
+            // port value
+            ushort portValue = 0x00;
+            res = h2_api.channel_config_port(ref chantx, portValue);
+            Common.PrintStatus("channel_config_port", res);
+            
+            // tx_config_output
+            res = h2_api.tx_config_output(ref chantx, 1, 1);
+            Common.PrintStatus("tx_config_output", res);
+            
+            res = h2_api.channel_start(ref chantx);
+            Common.PrintStatus("channel_start", res);
+
+            res = h2_api.channel_bus_trigger(ref chantx, 1);
+            Common.PrintStatus("channel_bus_trigger", res);
+            
+            // Keeps the looped output running for 10 seconds before shutdown.
+            Thread.Sleep(10000);
+            
+            Common.ShutdownDevice(ref chantx, ref handle, true, false);
+            
+            return 0;
+        }
+    }
+}
