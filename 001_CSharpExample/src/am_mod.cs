@@ -94,8 +94,8 @@ namespace CSharp_Example
             try
             {
                 h2_api.tx_stream txStream = new h2_api.tx_stream();
-                txStream.state       = (short)h2_api.SW_STATUS.SW_STATUS_ON;
-                txStream.mode        = (short)h2_api.TX_STREAM_MODE.TX_STREAM_MODE_LOOP;
+                txStream.state       = (byte)h2_api.SW_STATUS.SW_STATUS_ON;
+                txStream.mode        = (byte)h2_api.TX_STREAM_MODE.TX_STREAM_MODE_LOOP;
                 txStream.fc_offset   = 0.0;     // used for AC Couple Non-Zero Fc
                 txStream.phase_offset = 0.0f;    // used for AC Couple Non-Zero Fc
                 // Taken from iqIDs.Length so the count matches the pinned arrays.

@@ -37,9 +37,9 @@ namespace CSharp_Example
             h2_api.device_info[] dev_info = new h2_api.device_info[PORT_COUNT];
             uint dev_cnt = 0;
             // dev_cnt is not checked; the first listed entry is used for device 0.
-            res = h2_api.device_list_usb(dev_info, out dev_cnt);
+            res = h2_api.device_list_usb(dev_info, ref dev_cnt);
             ushort dev0_chn = dev_info[0].chn; // Channel is specific to device but not used currently.
-            res = h2_api.device_open_usb(0, dev0_chn, out dev_hdl0, ch0, out dev_info0);
+            res = h2_api.device_open_usb(0, dev0_chn, ref dev_hdl0, ch0, ref dev_info0);
             Common.PrintStatus("device0_open_usb", res);
             if (res == 0) Console.WriteLine("Device 0 opened.");
 
@@ -70,9 +70,9 @@ namespace CSharp_Example
             h2_api.tx_clear_waveform(ref dev_hdl1);
             // The count passed is iq_data.Length / 2, one per pair of shorts, so 2048 shorts give
             // 1024. Both devices get the same samples, and each returns its own wave id.
-            res = h2_api.tx_download_waveform(ref dev_hdl0, iq_data, (uint)(iq_data.Length / 2), out wave_id0);
+            res = h2_api.tx_download_waveform(ref dev_hdl0, iq_data, (uint)(iq_data.Length / 2), ref wave_id0);
             Common.PrintStatus("tx_download_waveform(device0)", res);
-            res = h2_api.tx_download_waveform(ref dev_hdl1, iq_data, (uint)(iq_data.Length / 2), out wave_id1);
+            res = h2_api.tx_download_waveform(ref dev_hdl1, iq_data, (uint)(iq_data.Length / 2), ref wave_id1);
             Common.PrintStatus("tx_download_waveform(device1)", res);
 
             short[] waveform_ids0 = new short[] { (short)wave_id0 };

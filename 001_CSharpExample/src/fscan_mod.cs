@@ -20,10 +20,10 @@ namespace CSharp_Example
 
             h2_api.device_info[] dev_info2 = new h2_api.device_info[PORT_COUNT];
             uint dev_cnt = 0;
-            res = h2_api.device_list_usb(dev_info2, out dev_cnt);
+            res = h2_api.device_list_usb(dev_info2, ref dev_cnt);
             Common.PrintStatus("device_list_usb", res);
             ushort chn = dev_info2[0].chn; // Channel is specific to device but not used currently.
-            res = h2_api.device_open_usb(0, chn, out dev_hdl, ch, out dev_info);
+            res = h2_api.device_open_usb(0, chn, ref dev_hdl, ch, ref dev_info);
             Common.PrintStatus("device_open_usb", res);
 
             h2_api.channel tx_chn = ch[0];
@@ -77,7 +77,7 @@ namespace CSharp_Example
             res = h2_api.tx_clear_waveform(ref dev_hdl);
             Common.PrintStatus("tx_clear_waveform", res);
 
-            res = h2_api.tx_download_waveform(ref dev_hdl, iq_data, (uint)iq_data.Length / 2, out wave_id);
+            res = h2_api.tx_download_waveform(ref dev_hdl, iq_data, (uint)iq_data.Length / 2, ref wave_id);
             Common.PrintStatus("tx_download_waveform", res);
 
             short[] waveform_ids = new short[] { (short)wave_id };

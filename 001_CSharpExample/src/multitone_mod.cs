@@ -14,7 +14,7 @@ namespace CSharp_Example
         {
             #region -> Multitone modulation settings
 
-            const ushort Phase_Mode                = 0;         // Tone phase mode
+            const byte Phase_Mode                  = 0;         // Tone phase mode
             const uint Seed                        = 0;         // Fixed seed for deterministic tone phases
             const ushort Tone_Count                = 5;         // Total tone components
             // Five tones 1 MHz apart put 4 MHz between the outermost tones.

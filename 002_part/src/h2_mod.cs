@@ -67,6 +67,7 @@ public class h2_mod
   public const byte MOD_SHAPE_SQUARE = 2;		/* Square shape form */
   public const byte MOD_SHAPE_TRIANGLE = 3;		/* Triangle shape form */
   public const byte MOD_SHAPE_RAMP = 4;		/* Ramp shape form */
+  public enum wavform_shape : byte { SINE = MOD_SHAPE_SINE }
 
   /// Multi-tone phase options
   public const byte MOD_MULTITONE_PHASE_FIXED = 0;		/* Tone phases will all be 0. Resulting waveform will have the highest peak voltage but will reach 0 somewhat frequently */
@@ -295,5 +296,5 @@ public class h2_mod
   /// out with Marshal using length_o as the count.
   /// </summary>
   [DllImport("h2_api.dll", CallingConvention=CallingConvention.Cdecl)]
-  public static extern int mod_generate_stream(ref IntPtr device, int symbol_length, out IntPtr iq_o, out int length_o, out double sample_rate_o);
+  public static extern int mod_generate_stream(ref IntPtr device, int symbol_length, ref IntPtr iq_o, ref int length_o, ref double sample_rate_o);
 };
