@@ -458,11 +458,14 @@ static int generate(mod_state *m, int symbol_length, double complex **out, int *
         break;
     }
     case PULSE:
+    {
         n = 1000;
         fs = n / m->p.pulse.period;
+        long on = lround(m->p.pulse.width / m->p.pulse.period * n);
         if (!(x = malloc(n * sizeof *x))) return H2_ERROR_MOD_PARAMETER_INVALID;
-        for (long k = 0; k < n; k++) x[k] = k < lround(m->p.pulse.width / m->p.pulse.period * n) ? 1 : 0;
+        for (long k = 0; k < n; k++) x[k] = k < on ? 1 : 0;
         break;
+    }
     case RAMPSWEEP:
     {
         rampsweep_profile *p = &m->p.rampsweep;
