@@ -180,6 +180,44 @@ public class DeviceErrorTests
     }
 
     [Theory]
+    [InlineData("ffm_cw")]
+    [InlineData("ffm_reconfig")]
+    [InlineData("ffm_playback")]
+    [InlineData("ffm_stream")]
+    [InlineData("ffm_wav_playback")]
+    [InlineData("ffm_multi_dev_sync")]
+    [InlineData("fscan_cw")]
+    [InlineData("fscan_playback")]
+    [InlineData("fscan_trigger")]
+    [InlineData("fscan_wav_playback")]
+    [InlineData("fscan_mod")]
+    [InlineData("lscan_cw")]
+    [InlineData("lscan_playback")]
+    [InlineData("lscan_trigger")]
+    [InlineData("am_mod")]
+    [InlineData("fm_mod")]
+    [InlineData("pm_mod")]
+    [InlineData("digital_mod")]
+    [InlineData("dsss_mod")]
+    [InlineData("ofdm_mod")]
+    [InlineData("awgn_mod")]
+    [InlineData("multitone_mod")]
+    [InlineData("pulse_mod")]
+    [InlineData("rampsweep_mod")]
+    public void Jobs_StopAtTheFailedOpenWithoutUsbDevice(string example)
+    {
+        // With the WAV files present, a WAV job too gets past its load.
+        string folder = Directory.CreateTempSubdirectory("nousb").FullName;
+        foreach (string name in new[] { "filepath", "filepath1" }) CommonTests.WriteWav(Path.Combine(folder, name), new short[8]);
+
+        ProgramRun run = ProgramRun.Of(example, folder, "0");
+
+        Assert.Equal(255, run.ExitCode);
+        Assert.StartsWith("h2_api stand-in: device_open_usb(", run.Errors.Split('\n').Last(line => line.StartsWith("h2_api stand-in: ")));
+        Directory.Delete(folder, true);
+    }
+
+    [Theory]
     [InlineData("ffm_wav_playback")]
     [InlineData("fscan_wav_playback")]
     public void WavJobs_StopWhenTheFileIsMissing(string example)

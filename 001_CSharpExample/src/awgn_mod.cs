@@ -31,6 +31,7 @@ namespace CSharp_Example
             var chn = infolist[0].chn;
             result = h2_api.device_open_usb(0, chn, ref handle, channel, ref info);
             Common.PrintStatus("device_open_usb", result);
+            if (handle == IntPtr.Zero) return result == 0 ? -1 : result;
             var ch = channel[0];
 
             h2_mod.awgn_profile profile = default(h2_mod.awgn_profile), profileChk = default(h2_mod.awgn_profile);

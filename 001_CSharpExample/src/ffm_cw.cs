@@ -30,6 +30,7 @@ namespace CSharp_Example
                 ref info);
             Common.PrintStatus("device_open_usb", status);
             if (status == 0) Console.WriteLine("Device opened.");
+            if (device == IntPtr.Zero) return status == 0 ? -1 : status;
 
             channel tx = enabledChannels[0];
 
@@ -70,8 +71,8 @@ namespace CSharp_Example
             // Turns output off and closes the device. No waveform was downloaded, so nothing is
             // cleared.
             Common.ShutdownDevice(ref tx, ref device);
-            // Returns 0 whatever the device calls reported; failures appear only in the printed
-            // status.
+            // Once the device is open, returns 0 whatever the device calls reported; failures
+            // appear only in the printed status.
             return 0;
         }
     }

@@ -11,8 +11,8 @@ namespace CSharp_Example
     class ffm_multi_dev_sync
     {
         /// <summary>
-        /// Each status is only printed, and later steps run even after a failure. The method always
-        /// returns 0.
+        /// Each status is only printed, and later steps run even after a failure. Once USB device 0
+        /// is open, the method returns 0.
         /// </summary>
         public int Example()
         {
@@ -42,6 +42,7 @@ namespace CSharp_Example
             res = h2_api.device_open_usb(0, dev0_chn, ref dev_hdl0, ch0, ref dev_info0);
             Common.PrintStatus("device0_open_usb", res);
             if (res == 0) Console.WriteLine("Device 0 opened.");
+            if (dev_hdl0 == IntPtr.Zero) return res == 0 ? -1 : res;
 
             h2_api.eth_setting device1_setting = h2_api.CreateEthSetting(0xC0, 0xA8, 0x01, 0x64, 5000, 5000);
             res = h2_api.device_open_eth(ref device1_setting, 0x0001, out dev_hdl1, ch1, out dev_info1);

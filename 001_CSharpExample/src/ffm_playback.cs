@@ -32,6 +32,7 @@ namespace CSharp_Example
                 ref info);
             Common.PrintStatus("device_open_usb", status);
             if (status == 0) Console.WriteLine("Device opened.");
+            if (device == IntPtr.Zero) return status == 0 ? -1 : status;
 
             // Build the IQ data of a 50% duty-cycle pulse waveform.
             short[] iqData = Common.GeneratePulse(0.5);

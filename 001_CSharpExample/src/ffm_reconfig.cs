@@ -30,6 +30,7 @@ namespace CSharp_Example
                 ref info);
             Common.PrintStatus("device_open_usb", status);
             if (status == 0) Console.WriteLine("Device opened.");
+            if (device == IntPtr.Zero) return status == 0 ? -1 : status;
 
             channel tx = enabledChannels[0];
 

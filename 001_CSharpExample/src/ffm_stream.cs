@@ -30,6 +30,7 @@ namespace CSharp_Example
                 ref info);
             Common.PrintStatus("device_open_usb", status);
             if (status == 0) Console.WriteLine("Device opened.");
+            if (device == IntPtr.Zero) return status == 0 ? -1 : status;
 
             // This rate must match the one GenerateSine was sized for. 2500000 points at 50 MSPS
             // is 0.05 s, and its 10-sample cycle gives a 5 MHz tone.

@@ -32,6 +32,7 @@ namespace CSharp_Example
                 ref info);
             Common.PrintStatus("device_open_usb", status);
             if (status == 0) Console.WriteLine("Device opened.");
+            if (device == IntPtr.Zero) return status == 0 ? -1 : status;
 
             string[] filepaths = new string[] { "filepath1" }; // Replace with IQ WAV files; use multiple entries to play them in sequence.
             // WAV is 16-bit interleaved I/Q; readTimeMs <= 0 reads the entire file.

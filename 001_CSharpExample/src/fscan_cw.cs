@@ -5,7 +5,7 @@ namespace CSharp_Example
 {
     /// <summary>
     /// Sweeps a CW tone from 1e9 to 2e9 on channel 0 of the first USB device for 10 s, with no
-    /// waveform download. Statuses are only printed, and the method always returns 0.
+    /// waveform download. Statuses are only printed; it returns 0 once the device is open.
     /// </summary>
     class fscan_cw
     {
@@ -36,6 +36,7 @@ namespace CSharp_Example
             res = h2_api.device_open_usb(0, chn, ref dev_hdl, ch, ref dev_info);
             Common.PrintStatus("device_open_usb", res);
             if (res == 0) Console.WriteLine("Device opened.");
+            if (dev_hdl == IntPtr.Zero) return res == 0 ? -1 : res;
 
             tx_chn = ch[0];
 

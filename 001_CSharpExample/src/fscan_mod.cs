@@ -25,6 +25,7 @@ namespace CSharp_Example
             ushort chn = dev_info2[0].chn; // Channel is specific to device but not used currently.
             res = h2_api.device_open_usb(0, chn, ref dev_hdl, ch, ref dev_info);
             Common.PrintStatus("device_open_usb", res);
+            if (dev_hdl == IntPtr.Zero) return res == 0 ? -1 : res;
 
             h2_api.channel tx_chn = ch[0];
 

@@ -6,7 +6,7 @@ namespace CSharp_Example
 {
     /// <summary>
     /// Repeats a downloaded pulse at 125e6 during a frequency scan from 1200e6 to 1400e6 on channel
-    /// 0 of the first USB device. Statuses are only printed, and the method always returns 0.
+    /// 0 of the first USB device. Statuses are only printed; it returns 0 once the device is open.
     /// </summary>
     class fscan_playback
     {
@@ -27,6 +27,7 @@ namespace CSharp_Example
             res = h2_api.device_open_usb(0, chn, ref dev_hdl, ch, ref dev_info);
             Common.PrintStatus("device_open_usb", res);
             if (res == 0) Console.WriteLine("Device opened.");
+            if (dev_hdl == IntPtr.Zero) return res == 0 ? -1 : res;
 
             h2_api.channel tx_chn;
             short[] iq_data;

@@ -27,6 +27,7 @@ namespace CSharp_Example
             res = h2_api.device_open_usb(0, chn, ref dev_hdl, ch, ref dev_info);
             Common.PrintStatus("device_open_usb", res);
             if (res == 0) Console.WriteLine("Device opened.");
+            if (dev_hdl == IntPtr.Zero) return res == 0 ? -1 : res;
 
             // Load Waveform from File 
             string filepath = "filepath";
@@ -35,7 +36,7 @@ namespace CSharp_Example
             double playbackSRate = 0;
 
             // If loading fails, channel 0 is shut down and -1 is returned before any scan or
-            // waveform setup. This is the only path that returns nonzero.
+            // waveform setup. Only this and a failed open return nonzero.
             if (!Common.LoadIqWav(filepath, rate, out iq_data, out playbackSRate))
             {
                 h2_api.channel tx_chn_err = ch[0];

@@ -5,7 +5,7 @@ namespace CSharp_Example
 {
     /// <summary>
     /// Steps the power of a fixed 1e9 CW tone from -30 to -10 on channel 0 for 10 s, with no
-    /// waveform download. Statuses are only printed, and the method always returns 0.
+    /// waveform download. Statuses are only printed; it returns 0 once the device is open.
     /// </summary>
     class lscan_cw
     {
@@ -37,6 +37,7 @@ namespace CSharp_Example
             res = h2_api.device_open_usb(0, chn, ref dev_hdl, ch, ref dev_info);
             Common.PrintStatus("device_open_usb", res);
             if (res == 0) Console.WriteLine("Device opened.");
+            if (dev_hdl == IntPtr.Zero) return res == 0 ? -1 : res;
 
             tx_chn = ch[0];
 

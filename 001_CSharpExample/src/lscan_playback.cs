@@ -27,6 +27,7 @@ namespace CSharp_Example
             res = h2_api.device_open_usb(0, chn, ref dev_hdl, ch, ref dev_info);
             Common.PrintStatus("device_open_usb", res);
             if (res == 0) Console.WriteLine("Device opened.");
+            if (dev_hdl == IntPtr.Zero) return res == 0 ? -1 : res;
 
             h2_api.channel tx_chn;
             short[] iq_data;

@@ -35,6 +35,7 @@ namespace CSharp_Example
             {
                 Console.WriteLine("Device opened.");
             }
+            if (handle == IntPtr.Zero) return res == 0 ? -1 : res;
             
             // The pulse holds two shorts per sample, so the download below passes half its length
             // as the sample count.

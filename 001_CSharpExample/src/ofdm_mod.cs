@@ -29,6 +29,7 @@ namespace CSharp_Example
             // open h2 device
             res = h2_api.device_open_usb(0, device_infos[0].chn, ref handle, channels, ref h2Info);
             Common.PrintStatus("device_open_usb", res);
+            if (handle == IntPtr.Zero) return res == 0 ? -1 : res;
             
             h2_api.channel chantx = channels[0];
             
