@@ -1,6 +1,6 @@
 /* Stand-in for h2_api.dll, the signal generator's native library: what its device part
    (device.c) and its modulation part (mod.c) share. No generator is on this machine; the
-   structs mirror the C# declarations in 002_part/src/h2_api.cs field by field (sequential
+   structs mirror the C# declarations in CSharp_Example/h2_api.cs field by field (sequential
    layout, natural alignment, 64-bit pointers). */
 #ifndef H2_STUB_H
 #define H2_STUB_H

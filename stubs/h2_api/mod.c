@@ -1,5 +1,5 @@
 /* Working replacement for the signal generator's modulation library (the mod_* calls of
-   h2_api.dll, bound in 002_part/src/h2_mod.cs), built into the same stand-in library. It really
+   h2_api.dll, bound in CSharp_Example/h2_mod.cs), built into the same stand-in library. It really
    generates the IQ of the profile it is given, as a loop: interleaved 16-bit I/Q scaled near full
    scale. Field meanings are those of the comments in h2_mod.cs, except two that the examples give
    in other units and that are read as the examples do: pulse width and period are both in seconds,
