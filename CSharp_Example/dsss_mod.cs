@@ -107,8 +107,8 @@ namespace CSharp_Example
             try
             {
                 h2_api.tx_stream txStream = new h2_api.tx_stream();
-                txStream.state       = (byte)h2_api.SW_STATUS.SW_STATUS_ON;
-                txStream.mode        = (byte)h2_api.TX_STREAM_MODE.TX_STREAM_MODE_LOOP;
+                txStream.state       = h2_api.STATE_ON;
+                txStream.mode        = h2_api.TX_PLAYBACK;
                 txStream.fc_offset   = 0.0;     // used for AC Couple Non-Zero Fc
                 txStream.phase_offset = 0.0f;    // used for AC Couple Non-Zero Fc
                 // Taken from iqIDs.Length so the count matches the pinned arrays.
@@ -119,7 +119,7 @@ namespace CSharp_Example
                 
                 h2_api.stream_trigger trigger = new h2_api.stream_trigger();
                 // The bus source means the channel_bus_trigger call below drives the stream.
-                trigger.source         = (int)h2_api.TX_STREAM_TRIGGER_SOURCE.TX_TRIGGER_SRC_BUS;
+                trigger.source         = h2_api.TRIGGER_SOURCE_BUS;
                 trigger.response_count = -1; // The number of measured response in a bus_trigger callback
                 res = h2_api.tx_config_stream(ref chantx, 0, ref txStream, ref trigger);
                 Common.PrintStatus("tx_config_stream", res);

@@ -21,8 +21,8 @@ namespace CSharp_Example
             IntPtr dev_hdl1 = IntPtr.Zero;
             h2_api.device_info dev_info0 = new h2_api.device_info();
             h2_api.device_info dev_info1 = new h2_api.device_info();
-            h2_api.channel[] ch0 = new h2_api.channel[h2_api.MAX_CHN_NUM];
-            h2_api.channel[] ch1 = new h2_api.channel[h2_api.MAX_CHN_NUM];
+            h2_api.channel[] ch0 = new h2_api.channel[h2_api.MAXCHANNELS];
+            h2_api.channel[] ch1 = new h2_api.channel[h2_api.MAXCHANNELS];
             h2_api.channel tx_chn0, tx_chn1;
             short[] iq_data;
             // The two carriers sit 1010e6 - 990e6 = 20e6 apart, 10e6 on either side of 1e9.
@@ -32,7 +32,7 @@ namespace CSharp_Example
             float pwr1 = 0F;
             ushort wave_id0 = 0;
             ushort wave_id1 = 0;
-            const int PORT_COUNT = h2_api.MAX_CHN_NUM;
+            const int PORT_COUNT = h2_api.MAXCHANNELS;
 
             h2_api.device_info[] dev_info = new h2_api.device_info[PORT_COUNT];
             uint dev_cnt = 0;
@@ -90,8 +90,8 @@ namespace CSharp_Example
                 // waveforms = 1 must match the one-element id, repeat and rate arrays.
                 h2_api.tx_stream stream0 = new h2_api.tx_stream
                 {
-                    state = (byte)h2_api.TX_STATE.TX_ON,
-                    mode = (byte)h2_api.TX_STREAM_MODE.TX_STREAM_REPEAT_MODE,
+                    state = h2_api.STATE_ON,
+                    mode = h2_api.TX_PLAYBACK,
                     fc_offset = 0,
                     phase_offset = 0,
                     waveforms = 1,
@@ -99,11 +99,11 @@ namespace CSharp_Example
                     repeat = repeat_hdl0.AddrOfPinnedObject(),
                     playback_srate = srate_hdl0.AddrOfPinnedObject()
                 };
-                // Device 0's stream uses TRIG_NULL as its source, while device 1's below uses
-                // TRIG_CTRL_PORT. Only device 0 receives the bus trigger later.
+                // Device 0's stream uses the bus as its source, while device 1's below uses the
+                // external trigger input. Only device 0 receives the bus trigger later.
                 h2_api.stream_trigger controller_trigger0 = new h2_api.stream_trigger
                 {
-                    source = (byte)h2_api.TRIGGER_SRC_OPTIONS.TRIG_NULL,
+                    source = h2_api.TRIGGER_SOURCE_BUS,
                     response_count = -1
                 };
                 res = h2_api.tx_config_stream(ref tx_chn0, 0, ref stream0, ref controller_trigger0);
@@ -126,8 +126,8 @@ namespace CSharp_Example
             {
                 h2_api.tx_stream stream1 = new h2_api.tx_stream
                 {
-                    state = (byte)h2_api.TX_STATE.TX_ON,
-                    mode = (byte)h2_api.TX_STREAM_MODE.TX_STREAM_REPEAT_MODE,
+                    state = h2_api.STATE_ON,
+                    mode = h2_api.TX_PLAYBACK,
                     fc_offset = 0,
                     phase_offset = 0,
                     waveforms = 1,
@@ -137,7 +137,7 @@ namespace CSharp_Example
                 };
                 h2_api.stream_trigger controller_trigger1 = new h2_api.stream_trigger
                 {
-                    source = (byte)h2_api.TRIGGER_SRC_OPTIONS.TRIG_CTRL_PORT,
+                    source = h2_api.TRIGGER_SOURCE_EXTERNAL_RISING_EDGE,
                     response_count = -1
                 };
                 res = h2_api.tx_config_stream(ref tx_chn1, 0, ref stream1, ref controller_trigger1);
@@ -150,29 +150,29 @@ namespace CSharp_Example
                 if (srate_hdl1.IsAllocated) srate_hdl1.Free();
             }
 
-            res = h2_api.channel_config_trigger(ref tx_chn0, (short)h2_api.TM_TRIGGER.TM_TRIGGER_SLAVE, (byte)h2_api.TRIGGER_SRC_OPTIONS.TRIG_NULL);
+            res = h2_api.channel_config_trigger(ref tx_chn0, 0, h2_api.TRIGGER_ACTION_HOP);
             Common.PrintStatus("channel_config_trigger(device0)", res);
-            res = h2_api.channel_config_trigger(ref tx_chn1, (short)h2_api.TM_TRIGGER.TM_TRIGGER_SLAVE, (byte)h2_api.TRIGGER_SRC_OPTIONS.TRIG_NULL);
+            res = h2_api.channel_config_trigger(ref tx_chn1, 0, h2_api.TRIGGER_ACTION_HOP);
             Common.PrintStatus("channel_config_trigger(device1)", res);
 
-            // Only device 0 has a trigger output configured, sourced from TIMESTAMP_PPS.
+            // Only device 0 has a trigger output configured, sourced from TRIGGER_SOURCE_XPPS.
             h2_api.device_trigger_out trigger_out = new h2_api.device_trigger_out
             {
-                state = h2_api.ENABLE,
-                source = h2_api.TIMESTAMP_PPS,
-                negative_pulse = h2_api.DISABLE
+                state = h2_api.ON,
+                source = h2_api.TRIGGER_SOURCE_XPPS,
+                negative_pulse = h2_api.OFF
             };
             res = h2_api.device_config_trigger_out(ref dev_hdl0, ref trigger_out);
             Common.PrintStatus("device_config_trigger_out", res);
 
-            ushort port = (ushort)h2_api.CH_PORTS.CH_PORT_A;
+            ushort port = 0;
             res = h2_api.channel_config_port(ref tx_chn0, port);
             Common.PrintStatus("channel_config_port(device0)", res);
-            res = h2_api.tx_config_output(ref tx_chn0, h2_api.ENABLE, h2_api.BUFFER_SUFFICIENT);
+            res = h2_api.tx_config_output(ref tx_chn0, h2_api.ON, h2_api.ON);
             Common.PrintStatus("tx_config_output(device0)", res);
             res = h2_api.channel_config_port(ref tx_chn1, port);
             Common.PrintStatus("channel_config_port(device1)", res);
-            res = h2_api.tx_config_output(ref tx_chn1, h2_api.ENABLE, h2_api.BUFFER_SUFFICIENT);
+            res = h2_api.tx_config_output(ref tx_chn1, h2_api.ON, h2_api.ON);
             Common.PrintStatus("tx_config_output(device1)", res);
 
             // Both channels are started before the single bus trigger, and a 1 ms sleep separates

@@ -14,7 +14,7 @@ namespace CSharp_Example
             int res = 0;
             IntPtr dev_hdl = IntPtr.Zero;
             h2_api.device_info dev_info = new h2_api.device_info();
-            h2_api.channel[] ch = new h2_api.channel[h2_api.MAX_CHN_NUM];
+            h2_api.channel[] ch = new h2_api.channel[h2_api.MAXCHANNELS];
 
             h2_api.channel tx_chn;
             double start_fc = 1e9;
@@ -26,7 +26,7 @@ namespace CSharp_Example
             h2_api.tx_stream stream = new h2_api.tx_stream();
             h2_api.stream_trigger controller = new h2_api.stream_trigger();
             ushort port;
-            const int PORT_COUNT = h2_api.MAX_CHN_NUM;
+            const int PORT_COUNT = h2_api.MAXCHANNELS;
 
             h2_api.device_info[] dev_info2 = new h2_api.device_info[PORT_COUNT];
             uint dev_cnt = 0;
@@ -44,26 +44,26 @@ namespace CSharp_Example
             Common.PrintStatus("tx_config_fscan", res);
 
             // The stream carries no waveform list, so its count and pointers keep their defaults,
-            // and the mode is ONCE rather than REPEAT.
-            stream.state = h2_api.TX_ON;
-            stream.mode = (byte)h2_api.TX_STREAM_MODE.TX_STREAM_ONCE_MODE;
+            // and the mode is TX_CW rather than TX_PLAYBACK.
+            stream.state = h2_api.STATE_ON;
+            stream.mode = h2_api.TX_CW;
             stream.fc_offset = 0;
             stream.phase_offset = 0;
 
-            controller.source = (byte)h2_api.TRIGGER_SRC_OPTIONS.TRIG_NULL;
+            controller.source = h2_api.TRIGGER_SOURCE_BUS;
             controller.response_count = -1;
             res = h2_api.tx_config_stream(ref tx_chn, 0, ref stream, ref controller);
             Common.PrintStatus("tx_config_stream", res);
 
-            // The CW scans pair TRIG_CTRL_PORT here with BUFFER_AVAILABLE below, where most
-            // playback files use TRIG_NULL and BUFFER_SUFFICIENT.
-            res = h2_api.channel_config_trigger(ref tx_chn, (short)h2_api.TM_TRIGGER.TM_TRIGGER_SLAVE, (byte)h2_api.TRIGGER_SRC_OPTIONS.TRIG_CTRL_PORT);
+            // The CW scans pair TRIGGER_ACTION_SWEEP here with modulation OFF below, where most
+            // playback files use TRIGGER_ACTION_HOP and ON.
+            res = h2_api.channel_config_trigger(ref tx_chn, 0, h2_api.TRIGGER_ACTION_SWEEP);
             Common.PrintStatus("channel_config_trigger", res);
 
-            port = (ushort)h2_api.CH_PORTS.CH_PORT_A;
+            port = 0;
             res = h2_api.channel_config_port(ref tx_chn, port);
             Common.PrintStatus("channel_config_port", res);
-            res = h2_api.tx_config_output(ref tx_chn, h2_api.ENABLE, h2_api.BUFFER_AVAILABLE);
+            res = h2_api.tx_config_output(ref tx_chn, h2_api.ON, h2_api.OFF);
             Common.PrintStatus("tx_config_output", res);
 
             res = h2_api.channel_start(ref tx_chn);

@@ -15,9 +15,9 @@ namespace CSharp_Example
             int res = 0;
             IntPtr dev_hdl = IntPtr.Zero;
             h2_api.device_info dev_info = new h2_api.device_info();
-            h2_api.channel[] ch = new h2_api.channel[h2_api.MAX_CHN_NUM];
+            h2_api.channel[] ch = new h2_api.channel[h2_api.MAXCHANNELS];
 
-            const int PORT_COUNT = h2_api.MAX_CHN_NUM;
+            const int PORT_COUNT = h2_api.MAXCHANNELS;
 
             h2_api.device_info[] dev_info2 = new h2_api.device_info[PORT_COUNT];
             uint dev_cnt = 0;
@@ -66,8 +66,8 @@ namespace CSharp_Example
             try
             {
                 h2_api.tx_stream stream_temp = new h2_api.tx_stream();
-                stream_temp.state = h2_api.TX_ON;
-                stream_temp.mode = (byte)h2_api.TX_STREAM_MODE.TX_STREAM_REPEAT_MODE;
+                stream_temp.state = h2_api.STATE_ON;
+                stream_temp.mode = h2_api.TX_PLAYBACK;
                 stream_temp.fc_offset = 0;
                 stream_temp.phase_offset = 0;
                 // The waveform count of 1 must match the length of the three pinned arrays.
@@ -80,7 +80,7 @@ namespace CSharp_Example
                 h2_api.tx_stream stream = stream_temp;
 
                 h2_api.stream_trigger controller_temp = new h2_api.stream_trigger();
-                controller_temp.source = (byte)h2_api.TRIGGER_SRC_OPTIONS.TRIG_NULL;
+                controller_temp.source = h2_api.TRIGGER_SOURCE_BUS;
                 controller_temp.response_count = -1;
                 h2_api.stream_trigger controller_trigger = controller_temp;
                 res = h2_api.tx_config_stream(ref tx_chn, 0, ref stream, ref controller_trigger);
@@ -95,13 +95,13 @@ namespace CSharp_Example
 
             // Need to explicitly specify the connection of the tx controller to the RF output.
             // Without this the tx controller will not be triggered therefore no output from the DAC
-            res = h2_api.channel_config_trigger(ref tx_chn, (short)h2_api.TM_TRIGGER.TM_TRIGGER_SLAVE, (byte)h2_api.TRIGGER_SRC_OPTIONS.TRIG_NULL);
+            res = h2_api.channel_config_trigger(ref tx_chn, 0, h2_api.TRIGGER_ACTION_HOP);
             Common.PrintStatus("channel_config_trigger", res);
 
-            port = (ushort)h2_api.CH_PORTS.CH_PORT_A;
+            port = 0;
             res = h2_api.channel_config_port(ref tx_chn, port);
             Common.PrintStatus("channel_config_port", res);
-            res = h2_api.tx_config_output(ref tx_chn, h2_api.ENABLE, h2_api.BUFFER_SUFFICIENT);
+            res = h2_api.tx_config_output(ref tx_chn, h2_api.ON, h2_api.ON);
             Common.PrintStatus("tx_config_output", res);
 
             res = h2_api.channel_start(ref tx_chn);

@@ -16,8 +16,8 @@ namespace CSharp_Example
             int res = 0;
             IntPtr dev_hdl = IntPtr.Zero;
             h2_api.device_info dev_info = new h2_api.device_info();
-            h2_api.channel[] ch = new h2_api.channel[h2_api.MAX_CHN_NUM];
-            const int PORT_COUNT = h2_api.MAX_CHN_NUM;
+            h2_api.channel[] ch = new h2_api.channel[h2_api.MAXCHANNELS];
+            const int PORT_COUNT = h2_api.MAXCHANNELS;
 
             h2_api.device_info[] dev_info2 = new h2_api.device_info[PORT_COUNT];
             uint dev_cnt = 0;
@@ -74,8 +74,8 @@ namespace CSharp_Example
             try
             {
                 h2_api.tx_stream tx_st = new h2_api.tx_stream();
-                tx_st.state = h2_api.TX_ON;
-                tx_st.mode = (byte)h2_api.TX_STREAM_MODE.TX_STREAM_REPEAT_MODE;
+                tx_st.state = h2_api.STATE_ON;
+                tx_st.mode = h2_api.TX_PLAYBACK;
                 tx_st.fc_offset = 0;
                 tx_st.phase_offset = 0;
                 tx_st.waveforms = 1;
@@ -84,7 +84,7 @@ namespace CSharp_Example
                 tx_st.playback_srate = srate_hdl.AddrOfPinnedObject();
 
                 h2_api.stream_trigger controller_trigger = new h2_api.stream_trigger();
-                controller_trigger.source = (byte)h2_api.TRIGGER_SRC_OPTIONS.TRIG_NULL;
+                controller_trigger.source = h2_api.TRIGGER_SOURCE_BUS;
                 controller_trigger.response_count = -1;
                 res = h2_api.tx_config_stream(ref ch[0], 0, ref tx_st, ref controller_trigger);
                 Common.PrintStatus("tx_config_stream", res);
@@ -96,14 +96,14 @@ namespace CSharp_Example
                 if (srate_hdl.IsAllocated) srate_hdl.Free();
             }
 
-            res = h2_api.channel_config_trigger(ref ch[0], (short)h2_api.TM_TRIGGER.TM_TRIGGER_SLAVE, (byte)h2_api.TRIGGER_SRC_OPTIONS.TRIG_NULL);
+            res = h2_api.channel_config_trigger(ref ch[0], 0, h2_api.TRIGGER_ACTION_HOP);
             Common.PrintStatus("channel_config_trigger", res);
 
             ushort port;
-            port = (ushort)h2_api.CH_PORTS.CH_PORT_A;
+            port = 0;
             res = h2_api.channel_config_port(ref ch[0], port);
             Common.PrintStatus("channel_config_port", res);
-            res = h2_api.tx_config_output(ref ch[0], h2_api.ENABLE, h2_api.BUFFER_SUFFICIENT);
+            res = h2_api.tx_config_output(ref ch[0], h2_api.ON, h2_api.ON);
             Common.PrintStatus("tx_config_output", res);
 
             res = h2_api.channel_start(ref ch[0]);

@@ -55,19 +55,11 @@ public static class h2_api
     public const int AUTO  = -1;
     public const byte OFF  = 0;
     public const byte ON   = 1;
-    public const byte ENABLE  = ON;
-    public const byte DISABLE = OFF;
 
     /* stream setting */
     /* stream state, stream state output, fmt state, player state, multi_cast_output */
     public const byte STATE_OFF  = 0;
     public const byte STATE_ON   = 1;
-    public const byte TX_ON      = STATE_ON;
-    public enum TX_STATE : byte { TX_ON = STATE_ON }
-    public enum SW_STATUS : byte { SW_STATUS_ON = STATE_ON }
-    /* tx_config_output state_mod */
-    public const byte BUFFER_AVAILABLE  = 0;
-    public const byte BUFFER_SUFFICIENT = 1;
     /********************************************************************/
 
     /* reference */
@@ -101,8 +93,6 @@ public static class h2_api
     /* Channel num*/
     public const int ALLCHANNEL            = -1;
     public const int MAXCHANNELS            = 8;
-    public const int MAX_CHN_NUM            = MAXCHANNELS;
-    public enum CH_PORTS : ushort { CH_PORT_A = 0 }
     /********************************************************************/
 
     /* channel type*/
@@ -134,12 +124,6 @@ public static class h2_api
     public const byte TX_CW             = 0;
     public const byte TX_REALTIME       = 1;
     public const byte TX_PLAYBACK       = 2;
-    public enum TX_STREAM_MODE : byte
-    {
-        TX_STREAM_ONCE_MODE     = TX_CW,
-        TX_STREAM_REPEAT_MODE   = TX_PLAYBACK,
-        TX_STREAM_MODE_LOOP     = TX_PLAYBACK
-    }
     /********************************************************************/
 
     /* trigger source */
@@ -150,13 +134,6 @@ public static class h2_api
     public const byte TRIGGER_SOURCE_LEVEL          = 4;
     public const byte TRIGGER_SOURCE_FMT            = 5; 
     public const byte TRIGGER_SOURCE_TIMEDOMAIN_GATE = 6;
-    public const byte TIMESTAMP_PPS                 = TRIGGER_SOURCE_XPPS;
-    public enum TX_STREAM_TRIGGER_SOURCE : byte { TX_TRIGGER_SRC_BUS = TRIGGER_SOURCE_BUS }
-    /* stream trigger source (0 bus, 1 external trigger input); as channel_config_trigger's
-       ch_action, TRIGGER_ACTION_HOP and TRIGGER_ACTION_SWEEP */
-    public enum TRIGGER_SRC_OPTIONS : byte { TRIG_NULL = 0, TRIG_CTRL_PORT = 1 }
-    /* stream index given to channel_config_trigger */
-    public enum TM_TRIGGER : short { TM_TRIGGER_SLAVE = 0 }
 
     /* trigger in */
     public const byte TRIGGER_IN_ROUTE                 = 2;
@@ -193,10 +170,6 @@ public static class h2_api
     public const byte FFTWINDOW_FLATTOP         = 1;
     public const byte FFTWINDOW_LOWSIDELOBE     = 2;
     public const byte FFTWINDOW_GUASSIAN        = 3;
-    /********************************************************************/
-
-    /* digital modulation type */
-    public enum Modulation : byte { MOD_64QAM = h2_mod.MOD_DIGITAL_QAM64 }
     /********************************************************************/
 
     public unsafe struct device_info

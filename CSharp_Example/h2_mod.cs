@@ -67,7 +67,6 @@ public class h2_mod
   public const byte MOD_SHAPE_SQUARE = 2;		/* Square shape form */
   public const byte MOD_SHAPE_TRIANGLE = 3;		/* Triangle shape form */
   public const byte MOD_SHAPE_RAMP = 4;		/* Ramp shape form */
-  public enum wavform_shape : byte { SINE = MOD_SHAPE_SINE }
 
   /// Multi-tone phase options
   public const byte MOD_MULTITONE_PHASE_FIXED = 0;		/* Tone phases will all be 0. Resulting waveform will have the highest peak voltage but will reach 0 somewhat frequently */
