@@ -38,7 +38,7 @@ namespace CSharp_Example
             }
             int rc;
 
-            rc = tx_config_output(ref tx, 0, 0);
+            rc = tx_config_output(ref tx, OFF, OFF);
             PrintStatus("tx_config_output(OFF)", rc);
 
             if (clearWaveform)

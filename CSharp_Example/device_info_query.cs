@@ -48,7 +48,7 @@ namespace CSharp_Example
         {
             int status = 0;
             IntPtr device = IntPtr.Zero;
-            channel[] enabledChannels = new channel[8];
+            channel[] enabledChannels = new channel[MAXCHANNELS];
             device_info info = new device_info();
 
             StringBuilder apiVersion = new StringBuilder(16);
@@ -122,7 +122,7 @@ namespace CSharp_Example
                 Common.PrintStatus("device_query_gnss_data", status);
                 if (status == 0) Console.WriteLine("GNSS locked: {0}, satellites: {1}, latitude: {2}, longitude: {3}, altitude: {4} m", gnssData.is_locked, gnssData.sat_nums, gnssData.latitude, gnssData.longitude, gnssData.altitude);
 
-                status = device_config_power_state(ref device, 0);
+                status = device_config_power_state(ref device, POWER_ON);
                 Common.PrintStatus("device_config_power_state", status);
                 byte powerRailState = 1;
                 status = device_query_power_state(ref device, ref powerRailState);
@@ -134,10 +134,10 @@ namespace CSharp_Example
                 // Both rail queries reuse these variables; each pair is printed only after its own
                 // successful query.
                 float voltage = 0.0f, current = 0.0f;
-                status = device_query_power_supply(ref device, 0, ref voltage, ref current); // 0: USB_RAIL
+                status = device_query_power_supply(ref device, USB_RAIL, ref voltage, ref current);
                 Common.PrintStatus("device_query_power_supply(USB_RAIL)", status);
                 if (status == 0) Console.WriteLine("USB rail: {0} V, {1} A", voltage, current);
-                status = device_query_power_supply(ref device, 1, ref voltage, ref current); // 1: RF_RAIL
+                status = device_query_power_supply(ref device, RF_RAIL, ref voltage, ref current);
                 Common.PrintStatus("device_query_power_supply(RF_RAIL)", status);
                 if (status == 0) Console.WriteLine("RF rail: {0} V, {1} A", voltage, current);
 
@@ -146,16 +146,15 @@ namespace CSharp_Example
                 Common.PrintStatus("device_query_temperature", status);
                 if (status == 0) Console.WriteLine("Temperature: " + temperatureC + " C");
 
-                // clk_in: 0 internal, 1 external.
-                byte clkIn = 0, clkOut = 0;
-                // With clkIn 0 the lock wait below is skipped and the clock is queried once.
+                byte clkIn = REF_INT, clkOut = REF_OUT_OFF;
+                // With clkIn REF_INT the lock wait below is skipped and the clock is queried once.
                 status = device_config_clock(ref device, clkIn, 10e6, clkOut);
                 Common.PrintStatus("device_config_clock", status);
                 byte runState = 0, inLock = 0, exLock = 0;
                 double realFreq = 0.0;
 
                 // When external reference clock is selected, wait for lock up to 5 s.
-                if (clkIn == 1)
+                if (clkIn == REF_EXT)
                 {
                     Console.WriteLine("Waiting for external reference clock...");
                     // Breaks only when the query succeeds and reports lock; otherwise exLock keeps

@@ -17,7 +17,7 @@ namespace CSharp_Example
             IntPtr handle = IntPtr.Zero;
             h2_api.device_info h2Info = new h2_api.device_info();
             
-            const int MAX_CHANNEL_COUNT = 8;
+            const int MAX_CHANNEL_COUNT = h2_api.MAXCHANNELS;
             h2_api.channel[] channels = new h2_api.channel[MAX_CHANNEL_COUNT];
             
             // list h2 device
@@ -44,13 +44,13 @@ namespace CSharp_Example
             // writes.
             h2_mod.mod_init_digitalmod(ref handle, ref inputprofile);
             
-            inputprofile.digitalmod_type = 3;
+            inputprofile.digitalmod_type = h2_mod.MOD_DIGITAL_QPSK;
             // At 4 samples per symbol, 12.8e6 symbols per second implies 51.2e6 samples per
             // second. The rate actually used comes back from mod_generate_stream.
             inputprofile.symbolrate = 12.8e6;
             inputprofile.pn = 15;
             inputprofile.sequenceseed = 23;
-            inputprofile.filter_type = 3;
+            inputprofile.filter_type = h2_mod.MOD_FILTER_ROOT_RAISED_COSINE;
             inputprofile.filter_symbols   = 16;
             inputprofile.sps = 4;
             inputprofile.alpha = 0.35;
@@ -131,7 +131,7 @@ namespace CSharp_Example
                 if (handleIQRates.IsAllocated) handleIQRates.Free();
             }
 
-            res = h2_api.channel_config_trigger(ref chantx, 0, 0);
+            res = h2_api.channel_config_trigger(ref chantx, 0, h2_api.TRIGGER_ACTION_HOP);
             Common.PrintStatus("channel_config_trigger", res);
             
             // port value
@@ -140,7 +140,7 @@ namespace CSharp_Example
             Common.PrintStatus("channel_config_port", res);
             
             // tx_config_output
-            res = h2_api.tx_config_output(ref chantx, 1, 1);
+            res = h2_api.tx_config_output(ref chantx, h2_api.ON, h2_api.ON);
             Common.PrintStatus("tx_config_output", res);
             
             res = h2_api.channel_start(ref chantx);

@@ -14,7 +14,7 @@ namespace CSharp_Example
             int status = 0;
             IntPtr device = IntPtr.Zero;
             device_info info = new device_info();
-            channel[] enabledChannels = new channel[8];
+            channel[] enabledChannels = new channel[MAXCHANNELS];
             // Enumerate connected USB devices and open the first one.
             device_info[] deviceInfos = new device_info[8];
             uint deviceCount = 0;
@@ -41,14 +41,14 @@ namespace CSharp_Example
             Common.PrintStatus("tx_config_ffm", status);
 
             tx_stream stream = new tx_stream();
-            // Mode 0 is given no waveform or sample rate here, so only the tx_config_ffm settings
+            // TX_CW is given no waveform or sample rate here, so only the tx_config_ffm settings
             // shape the output.
-            stream.state = 1; stream.mode = 0; stream.fc_offset = 0.0; stream.phase_offset = 0.0f;
-            stream_trigger trigger = new stream_trigger(); trigger.source = 0; trigger.response_count = -1;
+            stream.state = STATE_ON; stream.mode = TX_CW; stream.fc_offset = 0.0; stream.phase_offset = 0.0f;
+            stream_trigger trigger = new stream_trigger(); trigger.source = TRIGGER_SOURCE_BUS; trigger.response_count = -1;
             status = tx_config_stream(ref tx, 0, ref stream, ref trigger);
             Common.PrintStatus("tx_config_stream", status);
 
-            status = channel_config_trigger(ref tx, 0, 1);
+            status = channel_config_trigger(ref tx, 0, TRIGGER_ACTION_SWEEP);
             Common.PrintStatus("channel_config_trigger", status);
             ushort port = 0;
             status = channel_config_port(ref tx, port);
@@ -56,7 +56,7 @@ namespace CSharp_Example
 
             // Output is enabled before channel_start, and the bus trigger fires only after the
             // channel has started.
-            status = tx_config_output(ref tx, 1, 0);
+            status = tx_config_output(ref tx, ON, OFF);
             Common.PrintStatus("tx_config_output", status);
 
             status = channel_start(ref tx);

@@ -52,11 +52,11 @@ namespace CSharp_Example
             tx_chn0 = ch0[0];
             tx_chn1 = ch1[0];
 
-            // Both devices get the same 100e6 value, with the 0 and 1 arguments in opposite
-            // positions for the two.
-            res = h2_api.device_config_clock(ref dev_hdl0, 0, 100e6, 1);
+            // Both devices get the same 100e6 value: device 0 keeps its internal reference and
+            // puts it out, device 1 takes the external one.
+            res = h2_api.device_config_clock(ref dev_hdl0, h2_api.REF_INT, 100e6, h2_api.REF_OUT_ON);
             Common.PrintStatus("device_config_clock(device0)", res);
-            res = h2_api.device_config_clock(ref dev_hdl1, 1, 100e6, 0);
+            res = h2_api.device_config_clock(ref dev_hdl1, h2_api.REF_EXT, 100e6, h2_api.REF_OUT_OFF);
             Common.PrintStatus("device_config_clock(device1)", res);
 
             iq_data = Common.GenerateSine();

@@ -16,7 +16,7 @@ namespace CSharp_Example
             int status = 0;
             IntPtr device = IntPtr.Zero;
             device_info info = new device_info();
-            channel[] enabledChannels = new channel[8];
+            channel[] enabledChannels = new channel[MAXCHANNELS];
 
             // Enumerate connected USB devices and open the first one.
             device_info[] deviceInfos = new device_info[8];
@@ -64,15 +64,15 @@ namespace CSharp_Example
             try
             {
                 tx_stream stream = new tx_stream();
-                // Mode 2 is the one configured here with waveform IDs, repeat counts and playback
-                // rates.
-                stream.state = 1; stream.mode = 2; stream.fc_offset = 0.0; stream.phase_offset = 0.0f;
+                // TX_PLAYBACK is the mode configured here with waveform IDs, repeat counts and
+                // playback rates.
+                stream.state = STATE_ON; stream.mode = TX_PLAYBACK; stream.fc_offset = 0.0; stream.phase_offset = 0.0f;
                 // Sets the entry count of the three pinned arrays, each of which holds one entry.
                 stream.waveforms = 1;
                 stream.waveform = waveformHandle.AddrOfPinnedObject();
                 stream.repeat = repeatHandle.AddrOfPinnedObject();
                 stream.playback_srate = sampleRateHandle.AddrOfPinnedObject();
-                stream_trigger trigger = new stream_trigger(); trigger.source = 0; trigger.response_count = -1;
+                stream_trigger trigger = new stream_trigger(); trigger.source = TRIGGER_SOURCE_BUS; trigger.response_count = -1;
                 status = tx_config_stream(ref tx, 0, ref stream, ref trigger);
                 Common.PrintStatus("tx_config_stream", status);
             }
@@ -84,14 +84,14 @@ namespace CSharp_Example
             }
 
             // Use software trigger and select output port 0.
-            status = channel_config_trigger(ref tx, 0, 1);
+            status = channel_config_trigger(ref tx, 0, TRIGGER_ACTION_SWEEP);
             Common.PrintStatus("channel_config_trigger", status);
             ushort port = 0;
             status = channel_config_port(ref tx, port);
             Common.PrintStatus("channel_config_port", status);
 
             // Enable RF output and start the configured waveform.
-            status = tx_config_output(ref tx, 1, 1);
+            status = tx_config_output(ref tx, ON, ON);
             Common.PrintStatus("tx_config_output", status);
 
             status = channel_start(ref tx);

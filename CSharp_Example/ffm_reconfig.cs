@@ -15,7 +15,7 @@ namespace CSharp_Example
             int status = 0;
             IntPtr device = IntPtr.Zero;
             device_info info = new device_info();
-            channel[] enabledChannels = new channel[8];
+            channel[] enabledChannels = new channel[MAXCHANNELS];
             // Enumerate connected USB devices and open the first one.
             device_info[] deviceInfos = new device_info[8];
             uint deviceCount = 0;
@@ -41,18 +41,18 @@ namespace CSharp_Example
             Common.PrintStatus("tx_config_ffm", status);
 
             tx_stream stream1 = new tx_stream();
-            stream1.state = 1; stream1.mode = 0; stream1.fc_offset = 0.0; stream1.phase_offset = 0.0f;
-            stream_trigger trigger1 = new stream_trigger(); trigger1.source = 0; trigger1.response_count = -1;
+            stream1.state = STATE_ON; stream1.mode = TX_CW; stream1.fc_offset = 0.0; stream1.phase_offset = 0.0f;
+            stream_trigger trigger1 = new stream_trigger(); trigger1.source = TRIGGER_SOURCE_BUS; trigger1.response_count = -1;
             status = tx_config_stream(ref tx, 0, ref stream1, ref trigger1);
             Common.PrintStatus("tx_config_stream", status);
 
-            status = channel_config_trigger(ref tx, 0, 1);
+            status = channel_config_trigger(ref tx, 0, TRIGGER_ACTION_SWEEP);
             Common.PrintStatus("channel_config_trigger", status);
             ushort rfOutputPort = 0;
             status = channel_config_port(ref tx, rfOutputPort);
             Common.PrintStatus("channel_config_port", status);
 
-            status = tx_config_output(ref tx, 1, 0);
+            status = tx_config_output(ref tx, ON, OFF);
             Common.PrintStatus("tx_config_output", status);
 
             status = channel_start(ref tx);
@@ -72,7 +72,7 @@ namespace CSharp_Example
             Common.PrintStatus("tx_config_ffm(reconfigure)", status);
 
             // Re-enable RF output after reconfiguration.
-            status = tx_config_output(ref tx, 1, 0);
+            status = tx_config_output(ref tx, ON, OFF);
             // Output, start and bus trigger are repeated in the same order as the first start.
             Common.PrintStatus("tx_config_output", status);
 

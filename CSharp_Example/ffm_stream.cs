@@ -14,7 +14,7 @@ namespace CSharp_Example
             int status = 0;
             IntPtr device = IntPtr.Zero;
             device_info info = new device_info();
-            channel[] enabledChannels = new channel[8];
+            channel[] enabledChannels = new channel[MAXCHANNELS];
 
             // Enumerate connected USB devices and open the first one.
             device_info[] deviceInfos = new device_info[8];
@@ -49,20 +49,20 @@ namespace CSharp_Example
 
             // Configure realtime IQ sending at 50 MSPS.
             tx_stream stream = new tx_stream();
-            stream.state = 1; stream.mode = 1; stream.fc_offset = 0.0; stream.phase_offset = 0.0f; stream.realtime_srate = sampleRate;
-            stream_trigger trigger = new stream_trigger(); trigger.source = 0; trigger.response_count = -1;
+            stream.state = STATE_ON; stream.mode = TX_REALTIME; stream.fc_offset = 0.0; stream.phase_offset = 0.0f; stream.realtime_srate = sampleRate;
+            stream_trigger trigger = new stream_trigger(); trigger.source = TRIGGER_SOURCE_BUS; trigger.response_count = -1;
             status = tx_config_stream(ref tx, 0, ref stream, ref trigger);
             Common.PrintStatus("tx_config_stream", status);
 
             // Use software trigger and select output port 0.
-            status = channel_config_trigger(ref tx, 0, 1);
+            status = channel_config_trigger(ref tx, 0, TRIGGER_ACTION_SWEEP);
             Common.PrintStatus("channel_config_trigger", status);
             ushort rfOutputPort = 0;
             status = channel_config_port(ref tx, rfOutputPort);
             Common.PrintStatus("channel_config_port", status);
 
             // Enable RF output and start baseband streaming.
-            status = tx_config_output(ref tx, 1, 1);
+            status = tx_config_output(ref tx, ON, ON);
             Common.PrintStatus("tx_config_output", status);
 
             status = channel_start(ref tx);

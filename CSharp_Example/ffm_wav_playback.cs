@@ -17,7 +17,7 @@ namespace CSharp_Example
             int status = 0;
             IntPtr device = IntPtr.Zero;
             device_info info = new device_info();
-            channel[] enabledChannels = new channel[8];
+            channel[] enabledChannels = new channel[MAXCHANNELS];
             // Open the first connected USB device before loading waveform data.
             device_info[] deviceInfos = new device_info[8];
             uint deviceCount = 0;
@@ -97,12 +97,12 @@ namespace CSharp_Example
             try
             {
                 tx_stream stream = new tx_stream();
-                stream.state = 1; stream.mode = 2; stream.fc_offset = 0.0; stream.phase_offset = 0.0f;
+                stream.state = STATE_ON; stream.mode = TX_PLAYBACK; stream.fc_offset = 0.0; stream.phase_offset = 0.0f;
                 stream.waveforms = 1;
                 stream.waveform = waveformHandle.AddrOfPinnedObject();
                 stream.repeat = repeatHandle.AddrOfPinnedObject();
                 stream.playback_srate = sampleRateHandle.AddrOfPinnedObject();
-                stream_trigger trigger = new stream_trigger(); trigger.source = 0; trigger.response_count = -1;
+                stream_trigger trigger = new stream_trigger(); trigger.source = TRIGGER_SOURCE_BUS; trigger.response_count = -1;
                 status = tx_config_stream(ref tx, 0, ref stream, ref trigger);
                 Common.PrintStatus("tx_config_stream", status);
             }
@@ -114,14 +114,14 @@ namespace CSharp_Example
             }
 
             // Use software trigger and select output port 0.
-            status = channel_config_trigger(ref tx, 0, 1);
+            status = channel_config_trigger(ref tx, 0, TRIGGER_ACTION_SWEEP);
             Common.PrintStatus("channel_config_trigger", status);
             ushort port = 0;
             status = channel_config_port(ref tx, port);
             Common.PrintStatus("channel_config_port", status);
 
             // Enable RF output and start the configured WAV waveform.
-            status = tx_config_output(ref tx, 1, 1);
+            status = tx_config_output(ref tx, ON, ON);
             Common.PrintStatus("tx_config_output", status);
 
             status = channel_start(ref tx);

@@ -16,7 +16,7 @@ namespace CSharp_Example
             IntPtr handle = IntPtr.Zero;
             h2_api.device_info h2Info = new h2_api.device_info();
             
-            const int MAX_CHANNEL_COUNT = 8;
+            const int MAX_CHANNEL_COUNT = h2_api.MAXCHANNELS;
             h2_api.channel[] channels = new h2_api.channel[MAX_CHANNEL_COUNT];
             
             // list h2 device
@@ -118,7 +118,7 @@ namespace CSharp_Example
                 if (handleIQRates.IsAllocated) handleIQRates.Free();
             }
 
-            res = h2_api.channel_config_trigger(ref chantx, 0, 0);
+            res = h2_api.channel_config_trigger(ref chantx, 0, h2_api.TRIGGER_ACTION_HOP);
             Common.PrintStatus("channel_config_trigger", res);
             
             // port value
@@ -127,7 +127,7 @@ namespace CSharp_Example
             Common.PrintStatus("channel_config_port", res);
             
             // tx_config_output
-            res = h2_api.tx_config_output(ref chantx, 1, 1);
+            res = h2_api.tx_config_output(ref chantx, h2_api.ON, h2_api.ON);
             Common.PrintStatus("tx_config_output", res);
             
             res = h2_api.channel_start(ref chantx);

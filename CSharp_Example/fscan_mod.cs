@@ -36,7 +36,7 @@ namespace CSharp_Example
             h2_mod.mod_init_am(ref dev_hdl, ref _amConfig);
             _amConfig.rate = 100e3;
             _amConfig.depth = 50.0;
-            _amConfig.shape = 1;
+            _amConfig.shape = h2_mod.MOD_SHAPE_SINE;
 
             // am_status receives the outcome of the configuration and is not read afterward.
             res = h2_mod.mod_config_am(ref dev_hdl, ref _amConfig, ref am_status);

@@ -17,7 +17,7 @@ namespace CSharp_Example
             h2_api.device_info h2Info = new h2_api.device_info();
             
             // prepare h2_api.channel array
-            const int MAX_CHANNEL_COUNT = 8;
+            const int MAX_CHANNEL_COUNT = h2_api.MAXCHANNELS;
             h2_api.channel[] channels = new h2_api.channel[MAX_CHANNEL_COUNT];
             
             // list h2 device
@@ -100,14 +100,14 @@ namespace CSharp_Example
                 if (handleIQRates.IsAllocated) handleIQRates.Free();
             }
 
-            res = h2_api.channel_config_trigger(ref chantx, 0, 0);
+            res = h2_api.channel_config_trigger(ref chantx, 0, h2_api.TRIGGER_ACTION_HOP);
             Common.PrintStatus("channel_config_trigger", res);
             
             ushort portValue = 0x00;
             res = h2_api.channel_config_port(ref chantx, portValue);
             Common.PrintStatus("channel_config_port", res);
             
-            res = h2_api.tx_config_output(ref chantx, 1, 1);
+            res = h2_api.tx_config_output(ref chantx, h2_api.ON, h2_api.ON);
             Common.PrintStatus("tx_config_output", res);
             
             // 채널 시작 - 중요!

@@ -14,7 +14,7 @@ namespace CSharp_Example
         {
             #region -> Multitone modulation settings
 
-            const byte Phase_Mode                  = 0;         // Tone phase mode
+            const byte Phase_Mode                  = h2_mod.MOD_MULTITONE_PHASE_FIXED;         // Tone phase mode
             const uint Seed                        = 0;         // Fixed seed for deterministic tone phases
             const ushort Tone_Count                = 5;         // Total tone components
             // Five tones 1 MHz apart put 4 MHz between the outermost tones.
@@ -24,7 +24,7 @@ namespace CSharp_Example
             int result = 0;
             var handle = IntPtr.Zero;
             var info = new h2_api.device_info();
-            var channel = new h2_api.channel[8];
+            var channel = new h2_api.channel[h2_api.MAXCHANNELS];
             h2_api.device_info[] infolist = new h2_api.device_info[8];
             uint deviceCount = 0;
             result = h2_api.device_list_usb(infolist, ref deviceCount);
@@ -98,8 +98,8 @@ namespace CSharp_Example
             try
             {
                 var stream = new h2_api.tx_stream();
-                stream.state = 1;
-                stream.mode = 2;
+                stream.state = h2_api.STATE_ON;
+                stream.mode = h2_api.TX_PLAYBACK;
                 stream.fc_offset = 0.0;
                 stream.phase_offset = 0;
                 stream.waveforms = (short)handleWaveformArray.Length;
@@ -108,7 +108,7 @@ namespace CSharp_Example
                 stream.playback_srate = pinSampleRate.AddrOfPinnedObject();
 
                 var trigger = new h2_api.stream_trigger();
-                trigger.source = 0;
+                trigger.source = h2_api.TRIGGER_SOURCE_BUS;
                 trigger.response_count = -1;
 
                 result = h2_api.tx_config_stream(ref ch, 0, ref stream, ref trigger);
@@ -123,12 +123,12 @@ namespace CSharp_Example
                 if (pinSampleRate.IsAllocated) pinSampleRate.Free();
             }
 
-            result = h2_api.channel_config_trigger(ref ch, 0, 0);
+            result = h2_api.channel_config_trigger(ref ch, 0, h2_api.TRIGGER_ACTION_HOP);
             Common.PrintStatus("channel_config_trigger", result);
             ushort mask = 0;
             result = h2_api.channel_config_port(ref ch, mask);
             Common.PrintStatus("channel_config_port", result);
-            result = h2_api.tx_config_output(ref ch, 1, 1);
+            result = h2_api.tx_config_output(ref ch, h2_api.ON, h2_api.ON);
             Common.PrintStatus("tx_config_output", result);
 
             result = h2_api.channel_start(ref ch);
