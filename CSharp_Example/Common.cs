@@ -65,12 +65,12 @@ namespace CSharp_Example
         {
             // Clamping keeps the on-length within the 250000-point buffer.
             dutyCycle = Math.Max(0.0, Math.Min(1.0, dutyCycle));
-            int period = (int)(250000.0 * dutyCycle);
+            int onLength = (int)(250000.0 * dutyCycle);
             const int npts = 250000;
 
             // Interleaved I/Q uses two shorts per point, and unwritten samples stay zero.
             short[] data = new short[npts * 2];
-            for (int i = 0; i < period; i++)
+            for (int i = 0; i < onLength; i++)
             {
                 data[2 * i] = 32766;
                 data[2 * i + 1] = 0;
@@ -86,7 +86,7 @@ namespace CSharp_Example
             {
                 // This gives one cycle every 10 samples, since angle = 2π·i/10. At 50 MSPS that is
                 // a 5 MHz baseband tone, and 2500000 points last 0.05 s.
-                double angle = 2 * Math.PI * 250000 * i / 2500000;
+                double angle = 2 * Math.PI * 250000 * i / npts;
                 // An amplitude of 30000 stays inside the short range, so the casts cannot
                 // overflow.
                 data[2 * i] = (short)(30000 * Math.Cos(angle));

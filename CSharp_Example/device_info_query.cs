@@ -150,7 +150,7 @@ namespace CSharp_Example
                 // With clkIn REF_INT the lock wait below is skipped and the clock is queried once.
                 status = device_config_clock(ref device, clkIn, 10e6, clkOut);
                 Common.PrintStatus("device_config_clock", status);
-                byte runState = 0, inLock = 0, exLock = 0;
+                byte extRefState = 0, refOutState = 0, exLock = 0;
                 double realFreq = 0.0;
 
                 // When external reference clock is selected, wait for lock up to 5 s.
@@ -161,7 +161,7 @@ namespace CSharp_Example
                     // the last reported value.
                     for (int i = 0; i < 5000; i += 500)
                     {
-                        status = device_query_clock(ref device, ref runState, ref realFreq, ref inLock, ref exLock);
+                        status = device_query_clock(ref device, ref extRefState, ref realFreq, ref refOutState, ref exLock);
                         Common.PrintStatus("device_query_clock", status);
                         Console.WriteLine("External reference locked: " + exLock);
                         if (status == 0 && exLock == 1)
@@ -175,7 +175,7 @@ namespace CSharp_Example
                 }
                 else
                 {
-                    status = device_query_clock(ref device, ref runState, ref realFreq, ref inLock, ref exLock);
+                    status = device_query_clock(ref device, ref extRefState, ref realFreq, ref refOutState, ref exLock);
                     Common.PrintStatus("device_query_clock", status);
                 }
             }

@@ -62,7 +62,7 @@ namespace CSharp_Example
             double iqSampleRate = 0.0;
             // pn is read from outputprofile, the configured result, not from the input. 1 << 15 =
             // 32768; pn must stay below 31 or the int shift goes negative or wraps.
-            int Count = (int)(1 << outputprofile.pn);
+            int Count = 1 << outputprofile.pn;
             res = h2_mod.mod_generate_stream(ref handle, Count, ref iqData, ref iqLength, ref iqSampleRate);
             Common.PrintStatus("mod_generate_stream", res);
             // iqLength counts samples of two shorts each, hence the doubling.

@@ -61,7 +61,7 @@ namespace CSharp_Example
             int iqLength = 0;
             double iqSampleRate = 0.0;
             // A fixed count of 1024 is passed here rather than one derived from the profile.
-            int Count = (int)1024;
+            int Count = 1024;
             res = h2_mod.mod_generate_stream(ref handle, Count, ref iqData, ref iqLength, ref iqSampleRate);
             Common.PrintStatus("mod_generate_stream", res);
             // iqLength counts samples of two shorts each, hence the doubling.

@@ -52,8 +52,7 @@ namespace CSharp_Example
                 // closed before returning -1.
                 if (!Common.LoadIqWav(filepaths[i], readTimeMs[i], out fileIq, out fileSampleRate))
                 {
-                    channel openedTx = enabledChannels[0];
-                    Common.ShutdownDevice(ref openedTx, ref device);
+                    Common.ShutdownDevice(ref enabledChannels[0], ref device);
                     return -1;
                 }
                 // The first file fixes the playback rate. A later file at another rate only draws

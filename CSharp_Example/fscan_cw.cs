@@ -19,20 +19,20 @@ namespace CSharp_Example
             h2_api.channel tx_chn;
             double start_fc = 1e9;
             double stop_fc = 2e9;
-            // The span divided by res_bw is (2e9 - 1e9) / 100e6 = 10.
-            double res_bw = 100e6;
+            // The span divided by freq_step is (2e9 - 1e9) / 100e6 = 10.
+            double freq_step = 100e6;
             float start_pwr = -10.0F;
-            float pwr_step = 0.01F;
+            float dwell_time = 0.01F;
             h2_api.tx_stream stream = new h2_api.tx_stream();
             h2_api.stream_trigger controller = new h2_api.stream_trigger();
             ushort port;
             const int PORT_COUNT = h2_api.MAXCHANNELS;
 
-            h2_api.device_info[] dev_info2 = new h2_api.device_info[PORT_COUNT];
+            h2_api.device_info[] dev_infos = new h2_api.device_info[PORT_COUNT];
             uint dev_cnt = 0;
-            res = h2_api.device_list_usb(dev_info2, ref dev_cnt);
+            res = h2_api.device_list_usb(dev_infos, ref dev_cnt);
             Common.PrintStatus("device_list_usb", res);
-            ushort chn = dev_info2[0].chn; // Channel is specific to device but not used currently.
+            ushort chn = dev_infos[0].chn; // Channel is specific to device but not used currently.
             res = h2_api.device_open_usb(0, chn, ref dev_hdl, ch, ref dev_info);
             Common.PrintStatus("device_open_usb", res);
             if (res == 0) Console.WriteLine("Device opened.");
@@ -40,7 +40,7 @@ namespace CSharp_Example
 
             tx_chn = ch[0];
 
-            res = h2_api.tx_config_fscan(ref tx_chn, start_fc, stop_fc, res_bw, start_pwr, pwr_step);
+            res = h2_api.tx_config_fscan(ref tx_chn, start_fc, stop_fc, freq_step, start_pwr, dwell_time);
             Common.PrintStatus("tx_config_fscan", res);
 
             // The stream carries no waveform list, so its count and pointers keep their defaults,

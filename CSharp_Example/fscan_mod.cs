@@ -18,11 +18,11 @@ namespace CSharp_Example
             h2_api.channel[] ch = new h2_api.channel[h2_api.MAXCHANNELS];
             const int PORT_COUNT = h2_api.MAXCHANNELS;
 
-            h2_api.device_info[] dev_info2 = new h2_api.device_info[PORT_COUNT];
+            h2_api.device_info[] dev_infos = new h2_api.device_info[PORT_COUNT];
             uint dev_cnt = 0;
-            res = h2_api.device_list_usb(dev_info2, ref dev_cnt);
+            res = h2_api.device_list_usb(dev_infos, ref dev_cnt);
             Common.PrintStatus("device_list_usb", res);
-            ushort chn = dev_info2[0].chn; // Channel is specific to device but not used currently.
+            ushort chn = dev_infos[0].chn; // Channel is specific to device but not used currently.
             res = h2_api.device_open_usb(0, chn, ref dev_hdl, ch, ref dev_info);
             Common.PrintStatus("device_open_usb", res);
             if (dev_hdl == IntPtr.Zero) return res == 0 ? -1 : res;
@@ -45,9 +45,9 @@ namespace CSharp_Example
             IntPtr ptr = IntPtr.Zero;
             int data_len = 0;
             double sampleRate = 0;
-            int waveType = 0;
+            int symbol_length = 0;
             // ptr, data_len and sampleRate start at zero and are filled by this call.
-            res = h2_mod.mod_generate_stream(ref dev_hdl, waveType, ref ptr, ref data_len, ref sampleRate);
+            res = h2_mod.mod_generate_stream(ref dev_hdl, symbol_length, ref ptr, ref data_len, ref sampleRate);
             Common.PrintStatus("mod_generate_stream", res);
 
             // data_len * 2 shorts are read from ptr, so data_len 1000 gives 2000. The minimum
@@ -59,19 +59,18 @@ namespace CSharp_Example
             if (iq_data.Length == 0 || sampleRate <= 0.0)
             {
                 Console.Error.WriteLine("[ERROR] Invalid modulation IQ data.");
-                h2_api.channel cleanup_chn = ch[0];
-                Common.ShutdownDevice(ref cleanup_chn, ref dev_hdl, true, false);
+                Common.ShutdownDevice(ref tx_chn, ref dev_hdl, true, false);
                 return -1;
             }
 
             double start_fc = 1e9;
             double stop_fc = 1.5e9;
-            double res_bw = 100e6;
+            double freq_step = 100e6;
             float start_pwr = -10.0F;
-            float pwr_step = 1.0F;
+            float dwell_time = 1.0F;
 
-            // The span divided by res_bw is (1.5e9 - 1e9) / 100e6 = 5.
-            res = h2_api.tx_config_fscan(ref tx_chn, start_fc, stop_fc, res_bw, start_pwr, pwr_step);
+            // The span divided by freq_step is (1.5e9 - 1e9) / 100e6 = 5.
+            res = h2_api.tx_config_fscan(ref tx_chn, start_fc, stop_fc, freq_step, start_pwr, dwell_time);
             Common.PrintStatus("tx_config_fscan", res);
 
             ushort wave_id = 0;
@@ -89,22 +88,22 @@ namespace CSharp_Example
             GCHandle srate_hdl = GCHandle.Alloc(srates, GCHandleType.Pinned);
             try
             {
-                h2_api.tx_stream stream_temp = new h2_api.tx_stream();
-                stream_temp.state = h2_api.STATE_ON;
-                stream_temp.mode = h2_api.TX_PLAYBACK;
-                stream_temp.fc_offset = 0;
-                stream_temp.phase_offset = 0;
+                h2_api.tx_stream stream = new h2_api.tx_stream();
+                stream.state = h2_api.STATE_ON;
+                stream.mode = h2_api.TX_PLAYBACK;
+                stream.fc_offset = 0;
+                stream.phase_offset = 0;
                 // The count is taken from the id array, so it stays equal to the lengths of all
                 // three pinned arrays.
-                stream_temp.waveforms = (short)waveform_ids.Length;
-                stream_temp.waveform = waveform_hdl.AddrOfPinnedObject();
-                stream_temp.repeat = repeat_hdl.AddrOfPinnedObject();
-                stream_temp.playback_srate = srate_hdl.AddrOfPinnedObject();
+                stream.waveforms = (short)waveform_ids.Length;
+                stream.waveform = waveform_hdl.AddrOfPinnedObject();
+                stream.repeat = repeat_hdl.AddrOfPinnedObject();
+                stream.playback_srate = srate_hdl.AddrOfPinnedObject();
 
                 h2_api.stream_trigger controller_trigger = new h2_api.stream_trigger();
                 controller_trigger.source = h2_api.TRIGGER_SOURCE_BUS;
                 controller_trigger.response_count = -1;
-                res = h2_api.tx_config_stream(ref tx_chn, 0, ref stream_temp, ref controller_trigger);
+                res = h2_api.tx_config_stream(ref tx_chn, 0, ref stream, ref controller_trigger);
                 Common.PrintStatus("tx_config_stream", res);
             }
             finally

@@ -19,11 +19,11 @@ namespace CSharp_Example
             h2_api.channel[] ch = new h2_api.channel[h2_api.MAXCHANNELS];
             const int PORT_COUNT = h2_api.MAXCHANNELS;
 
-            h2_api.device_info[] dev_info2 = new h2_api.device_info[PORT_COUNT];
+            h2_api.device_info[] dev_infos = new h2_api.device_info[PORT_COUNT];
             uint dev_cnt = 0;
-            res = h2_api.device_list_usb(dev_info2, ref dev_cnt);
+            res = h2_api.device_list_usb(dev_infos, ref dev_cnt);
             Common.PrintStatus("device_list_usb", res);
-            ushort chn = dev_info2[0].chn; // Channel is specific to device but not used currently.
+            ushort chn = dev_infos[0].chn; // Channel is specific to device but not used currently.
             res = h2_api.device_open_usb(0, chn, ref dev_hdl, ch, ref dev_info);
             Common.PrintStatus("device_open_usb", res);
             if (res == 0) Console.WriteLine("Device opened.");
@@ -39,19 +39,18 @@ namespace CSharp_Example
             // waveform setup. Only this and a failed open return nonzero.
             if (!Common.LoadIqWav(filepath, rate, out iq_data, out playbackSRate))
             {
-                h2_api.channel tx_chn_err = ch[0];
-                Common.ShutdownDevice(ref tx_chn_err, ref dev_hdl, false, false);
+                Common.ShutdownDevice(ref ch[0], ref dev_hdl, false, false);
                 return -1;
             }
 
             double start_fc = 1e9;
             double stop_fc = 2e9;
-            double res_bw = 100e6;
+            double freq_step = 100e6;
             float start_pwr = -20.0F;
-            float pwr_step = 0.1F;
-            // (2e9 - 1e9) / 100e6 = 10. pwr_step here is 0.1, ten times the 0.01 used by the other
-            // fscan playback files.
-            res = h2_api.tx_config_fscan(ref ch[0], start_fc, stop_fc, res_bw, start_pwr, pwr_step);
+            float dwell_time = 0.1F;
+            // (2e9 - 1e9) / 100e6 = 10. dwell_time here is 0.1, ten times the 0.01 used by the
+            // other fscan playback files.
+            res = h2_api.tx_config_fscan(ref ch[0], start_fc, stop_fc, freq_step, start_pwr, dwell_time);
             Common.PrintStatus("tx_config_fscan", res);
 
             ushort wave_id = 0;

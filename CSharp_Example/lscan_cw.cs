@@ -29,11 +29,11 @@ namespace CSharp_Example
             ushort port;
             const int PORT_COUNT = h2_api.MAXCHANNELS;
 
-            h2_api.device_info[] dev_info2 = new h2_api.device_info[PORT_COUNT];
+            h2_api.device_info[] dev_infos = new h2_api.device_info[PORT_COUNT];
             uint dev_cnt = 0;
-            res = h2_api.device_list_usb(dev_info2, ref dev_cnt);
+            res = h2_api.device_list_usb(dev_infos, ref dev_cnt);
             Common.PrintStatus("device_list_usb", res);
-            ushort chn = dev_info2[0].chn; // Channel is specific to device but not used currently.
+            ushort chn = dev_infos[0].chn; // Channel is specific to device but not used currently.
             res = h2_api.device_open_usb(0, chn, ref dev_hdl, ch, ref dev_info);
             Common.PrintStatus("device_open_usb", res);
             if (res == 0) Console.WriteLine("Device opened.");

@@ -19,11 +19,11 @@ namespace CSharp_Example
 
             const int PORT_COUNT = h2_api.MAXCHANNELS;
 
-            h2_api.device_info[] dev_info2 = new h2_api.device_info[PORT_COUNT];
+            h2_api.device_info[] dev_infos = new h2_api.device_info[PORT_COUNT];
             uint dev_cnt = 0;
-            res = h2_api.device_list_usb(dev_info2, ref dev_cnt);
+            res = h2_api.device_list_usb(dev_infos, ref dev_cnt);
             Common.PrintStatus("device_list_usb", res);
-            ushort chn = dev_info2[0].chn; // Channel is specific to device but not used currently.
+            ushort chn = dev_infos[0].chn; // Channel is specific to device but not used currently.
             res = h2_api.device_open_usb(0, chn, ref dev_hdl, ch, ref dev_info);
             Common.PrintStatus("device_open_usb", res);
             if (res == 0) Console.WriteLine("Device opened.");
@@ -66,22 +66,20 @@ namespace CSharp_Example
             GCHandle srate_hdl = GCHandle.Alloc(srates, GCHandleType.Pinned);
             try
             {
-                h2_api.tx_stream stream_temp = new h2_api.tx_stream();
-                stream_temp.state = h2_api.STATE_ON;
-                stream_temp.mode = h2_api.TX_PLAYBACK;
-                stream_temp.fc_offset = 0;
-                stream_temp.phase_offset = 0;
+                stream = new h2_api.tx_stream();
+                stream.state = h2_api.STATE_ON;
+                stream.mode = h2_api.TX_PLAYBACK;
+                stream.fc_offset = 0;
+                stream.phase_offset = 0;
                 // waveforms = 1 must match the one-element id, repeat and rate arrays.
-                stream_temp.waveforms = 1;
-                stream_temp.waveform = waveform_hdl.AddrOfPinnedObject();
-                stream_temp.repeat = repeat_hdl.AddrOfPinnedObject();
-                stream_temp.playback_srate = srate_hdl.AddrOfPinnedObject();
-                stream = stream_temp;
+                stream.waveforms = 1;
+                stream.waveform = waveform_hdl.AddrOfPinnedObject();
+                stream.repeat = repeat_hdl.AddrOfPinnedObject();
+                stream.playback_srate = srate_hdl.AddrOfPinnedObject();
 
-                h2_api.stream_trigger controller_temp = new h2_api.stream_trigger();
-                controller_temp.source = h2_api.TRIGGER_SOURCE_BUS;
-                controller_temp.response_count = -1;
-                controller = controller_temp;
+                controller = new h2_api.stream_trigger();
+                controller.source = h2_api.TRIGGER_SOURCE_BUS;
+                controller.response_count = -1;
                 res = h2_api.tx_config_stream(ref tx_chn, 0, ref stream, ref controller);
                 Common.PrintStatus("tx_config_stream", res);
             }

@@ -115,10 +115,9 @@ namespace CSharp_Example
             Common.PrintStatus("channel_start", res);
             
             // 10 seconds
-            for (int ms = 0; ms < 100; ms++)
+            for (int i = 0; i < 100; i++)
             {
-                // One trigger per pass. 100 passes with a 100 ms sleep give about 10 seconds; ms
-                // counts passes, not milliseconds.
+                // One trigger per pass. 100 passes with a 100 ms sleep give about 10 seconds.
                 res = h2_api.channel_bus_trigger(ref chantx, 1);
                 Common.PrintStatus("channel_bus_trigger", res);
                 Thread.Sleep(100);

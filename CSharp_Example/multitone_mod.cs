@@ -125,8 +125,8 @@ namespace CSharp_Example
 
             result = h2_api.channel_config_trigger(ref ch, 0, h2_api.TRIGGER_ACTION_HOP);
             Common.PrintStatus("channel_config_trigger", result);
-            ushort mask = 0;
-            result = h2_api.channel_config_port(ref ch, mask);
+            ushort port = 0;
+            result = h2_api.channel_config_port(ref ch, port);
             Common.PrintStatus("channel_config_port", result);
             result = h2_api.tx_config_output(ref ch, h2_api.ON, h2_api.ON);
             Common.PrintStatus("tx_config_output", result);
